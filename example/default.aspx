@@ -1,0 +1,48 @@
+<%@ Page Language="C#" %>
+<%@ Import Namespace="System.ComponentModel" %>
+<%@ Import Namespace="System.IO" %>
+<%@ Import Namespace="System.Reflection" %>
+<%@ Import Namespace="System.Web.UI.WebControls.WebParts" %>
+<script runat="server">
+    // Does the host's part, as far as Mono's ASP.NET lets it: SharePoint loads the web part into a page, sets the
+    // properties that its tool pane holds (here: the query string's), and in edit mode creates its editor parts, then renders it and them.
+    // OnPreRender, with the licence check, is not called: Mono can't compile it.
+    IxtaTo.WelreTix part = new IxtaTo.WelreTix();
+    EditorPartCollection editors = EditorPartCollection.Empty;
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        part.ID = "tw";
+        foreach (string name in Request.QueryString.AllKeys)
+        {
+            PropertyInfo property = name == null ? null : part.GetType().GetProperty(name);
+            if (property != null && property.CanWrite)
+                property.SetValue(part, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(Request.QueryString[name]), null);
+        }
+        part.Page = this;
+        part.FindControl("tw"); // builds the web part's children (CreateChildControls)
+        if (Request.QueryString["edit"] == "1") editors = part.CreateEditorParts(); // edit mode: the editor zone asks for them
+    }
+
+    // Called while the page renders: the web part's controls may only render then.
+    string WebPartHtml()
+    {
+        StringWriter html = new StringWriter();
+        HtmlTextWriter writer = new HtmlTextWriter(html);
+        typeof(IxtaTo.WelreTix).GetMethod("RenderContents", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(part, new object[] { writer });
+        foreach (EditorPart editor in editors) editor.RenderControl(writer);
+        return html.ToString();
+    }
+</script>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title>IxtaTo web part</title>
+</head>
+<body>
+    <form runat="server">
+        <asp:ScriptManager runat="server" />
+        <%= WebPartHtml() %>
+    </form>
+</body>
+</html>
