@@ -776,7 +776,7 @@ namespace IxtaTo
             {
                if (e.Status == System.Net.WebExceptionStatus.Timeout)
                {
-                  return "<br><br>Twitter.com doesn't respond within " + ((UpdatePanelUpdateDuration - 10000) / 1000) + " seconds." +
+                  return "<br><br>Twitter.com doesn't respond within " + ctx.Timeout + " seconds." +
                   "<br><br>Twitter.com is probably offline." + (trace ? "<br>Request reports: " + e.ToString() + "<br><br>" + dmp + "<br>" + System.DateTime.Now : "");
                }
                else if (e.ToString().IndexOf("(400)") > -1 || e.ToString().IndexOf("(420)") > -1)
