@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Web;
+using System.Web.Hosting;
+using TwitterApi;
+
+namespace IxtaTo.Tests
+{
+    // The example site (example/default.aspx and web.config) in an ASP.NET application domain of its own, with the
+    // built assemblies in its bin/, against the TwitterApi stand-in on a free loopback port.
+    public sealed class Site : IDisposable
+    {
+        private readonly int port = FreePort();
+        private readonly string dataFile = Path.GetTempFileName();
+        private readonly string data;
+        private readonly PageHost host;
+
+        public Site()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "IxtaTo.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            data = File.ReadAllText(Path.Combine(root, "stubs", "TwitterApi", "tweets.json"));
+            ResetData();
+            RestartStandIn();
+            string site = Path.Combine(Path.GetTempPath(), "ixtato-site-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            File.Copy(Path.Combine(root, "example", "default.aspx"), Path.Combine(site, "default.aspx"));
+            File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(root, "example", "web.config")).Replace("127.0.0.1:8089", "127.0.0.1:" + port));
+            foreach (string assembly in new[] { "IxtaTo.dll", "LinqToTwitter.dll", "Microsoft.SharePoint.dll", "IxtaTo.Tests.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, assembly), Path.Combine(site, "bin", assembly));
+            host = (PageHost)ApplicationHost.CreateApplicationHost(typeof(PageHost), "/", site);
+        }
+
+        public TwitterApiServer StandIn { get; private set; }
+
+        /// <summary>The HTML of default.aspx for the given query string.</summary>
+        public string Page(string query)
+        {
+            return host.Get("default.aspx", query);
+        }
+
+        /// <summary>Changes the stand-in's data file until ResetData.</summary>
+        public void EditData(string from, string to)
+        {
+            File.WriteAllText(dataFile, data.Replace(from, to));
+        }
+
+        public void ResetData()
+        {
+            File.WriteAllText(dataFile, data);
+        }
+
+        /// <summary>A new stand-in on the same port: its rate limit windows start anew.</summary>
+        public void RestartStandIn()
+        {
+            if (StandIn != null) StandIn.Stop();
+            StandIn = new TwitterApiServer(port, dataFile);
+            StandIn.Start();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return free;
+        }
+
+        public void Dispose()
+        {
+            StandIn.Stop();
+            File.Delete(dataFile);
+        }
+    }
+
+    public class PageHost : MarshalByRefObject
+    {
+        public string Get(string page, string query)
+        {
+            StringWriter html = new StringWriter();
+            HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, query, html));
+            return html.ToString();
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+}
