@@ -15,6 +15,7 @@ namespace IxtaTo.Tests
         private readonly int port = FreePort();
         private readonly string dataFile = Path.GetTempFileName();
         private readonly string data;
+        private readonly string site = Path.Combine(Path.GetTempPath(), "ixtato-site-" + Guid.NewGuid().ToString("N"));
         private readonly PageHost host;
 
         public Site()
@@ -22,9 +23,8 @@ namespace IxtaTo.Tests
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "IxtaTo.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             data = File.ReadAllText(Path.Combine(root, "stubs", "TwitterApi", "tweets.json"));
-            ResetData();
+            File.WriteAllText(dataFile, data);
             RestartStandIn();
-            string site = Path.Combine(Path.GetTempPath(), "ixtato-site-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             File.Copy(Path.Combine(root, "example", "default.aspx"), Path.Combine(site, "default.aspx"));
             File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(root, "example", "web.config")).Replace("127.0.0.1:8089", "127.0.0.1:" + port));
@@ -41,15 +41,18 @@ namespace IxtaTo.Tests
             return host.Get("default.aspx", query);
         }
 
-        /// <summary>Changes the stand-in's data file until ResetData.</summary>
-        public void EditData(string from, string to)
+        /// <summary>Runs <paramref name="test"/> with the stand-in's data file changed.</summary>
+        public void WithData(string from, string to, Action test)
         {
             File.WriteAllText(dataFile, data.Replace(from, to));
-        }
-
-        public void ResetData()
-        {
-            File.WriteAllText(dataFile, data);
+            try
+            {
+                test();
+            }
+            finally
+            {
+                File.WriteAllText(dataFile, data);
+            }
         }
 
         /// <summary>A new stand-in on the same port: its rate limit windows start anew.</summary>
@@ -73,6 +76,7 @@ namespace IxtaTo.Tests
         {
             StandIn.Stop();
             File.Delete(dataFile);
+            Directory.Delete(site, true);
         }
     }
 

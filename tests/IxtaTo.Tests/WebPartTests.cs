@@ -76,17 +76,12 @@ namespace IxtaTo.Tests
             Assert.Contains("href='/_layouts/images/IxtaTo/twitter.png'  target=_blank >t.co/pic1</a>", hidden);
             Assert.DoesNotContain("AETWimage", hidden);
 
-            site.EditData("\"media\": \"/_layouts/images/IxtaTo/twitter.png\"", "\"media\": \"https://video.example/tiles.mp4\"");
-            try
+            site.WithData("\"media\": \"/_layouts/images/IxtaTo/twitter.png\"", "\"media\": \"https://video.example/tiles.mp4\"", () =>
             {
                 string video = site.Page("wp=1&h=400&search=tiles&CacheDuration=0");
                 Assert.Contains("href='https://video.example/tiles.mp4'  target=_blank >t.co/pic1</a>", video);
                 Assert.DoesNotContain("AETWimage", video);
-            }
-            finally
-            {
-                site.ResetData();
-            }
+            });
         }
 
         [Fact]
@@ -104,19 +99,14 @@ namespace IxtaTo.Tests
         [Fact]
         public void Cache_Automatic_WorksTheCacheTimeOutFromTheRemainingRequests()
         {
-            site.EditData("\"search\": 180", "\"search\": 3");
-            try
+            site.WithData("\"search\": 180", "\"search\": 3", () =>
             {
                 site.RestartStandIn();
                 // 2 requests left in a window that ends in 14 whole minutes: 14 / 2
                 string html = site.Page("wp=1&h=400&search=moved&edit=1&CacheDuration=-1");
                 Assert.Contains("2 remaining Twitter requests until", html);
                 Assert.Contains("Calculated cache time: 7 minutes", html);
-            }
-            finally
-            {
-                site.ResetData();
-            }
+            });
         }
 
         [Fact]
@@ -136,15 +126,7 @@ namespace IxtaTo.Tests
         {
             Assert.Contains("Twitter.com returned: Unauthorized.", site.Page("wp=1&h=400&search=code&ConsumerKey=wrong"));
 
-            site.EditData("\"search\": 180", "\"search\": 0");
-            try
-            {
-                Assert.Contains("The Twitter call rate limit is reached.", site.Page("wp=1&h=400&search=code"));
-            }
-            finally
-            {
-                site.ResetData();
-            }
+            site.WithData("\"search\": 180", "\"search\": 0", () => Assert.Contains("The Twitter call rate limit is reached.", site.Page("wp=1&h=400&search=code")));
 
             Assert.Contains("Couldn't reach Twitter.com", site.Page("wp=1&h=400&search=code&Options=searchurl=http://127.0.0.1:" + Site.FreePort() + "/"));
 
