@@ -42,7 +42,7 @@ namespace IxtaTo.Tests
                 "Evaluation Version",
                 "href='https://twitter.com/alice' target=_blank><img src='/_layouts/images/IxtaTo/twitter.png'",
                 "href='https://twitter.com/intent/user?screen_name=alice' target=_blank>alice</a>",
-                "Shipping the new build today",
+                "Shipping the new build today", ">#dotnet</a>", ">t.co/build42</a>", ">@bob</a>",
                 "href='https://twitter.com/intent/tweet?in_reply_to=1001'",
                 "href='https://twitter.com/intent/retweet?tweet_id=1001'",
                 "href='https://twitter.com/intent/favorite?tweet_id=1001'",
