@@ -1238,7 +1238,7 @@ namespace IxtaTo
 
                         // Get tweet time
 
-                        string CreateAt = SPUtility.TimeDeltaAsString((upDT.Add(ts) - TimeSpan.FromMinutes(1.0)), DateTime.Now);
+                        string CreateAt = SPUtility.TimeDeltaAsString((hldDT.Add(ts) - TimeSpan.FromMinutes(1.0)), DateTime.Now);
 
                         // Get user name
 
