@@ -10,7 +10,7 @@
     IxtaTo.WelreTix part = new IxtaTo.WelreTix();
     EditorPartCollection editors = EditorPartCollection.Empty;
 
-    protected void Page_Load(object sender, EventArgs e)
+    protected void Page_Init(object sender, EventArgs e)
     {
         part.ID = "tw";
         foreach (string name in Request.QueryString.AllKeys)
@@ -19,9 +19,23 @@
             if (property != null && property.CanWrite)
                 property.SetValue(part, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(Request.QueryString[name]), null);
         }
-        part.Page = this;
+        holder.Controls.Add(part); // in the form: a postback reaches its hidden fields and its timer
+    }
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
         part.FindControl("tw"); // builds the web part's children (CreateChildControls)
         if (Request.QueryString["edit"] == "1") editors = part.CreateEditorParts(); // edit mode: the editor zone asks for them
+    }
+
+    // The page's PreRender runs before its children's: hidden, the web part's OnPreRender is never called.
+    // Its timer's client script isn't registered then either, so the page posts itself back after the timer's interval.
+    protected void Page_PreRender(object sender, EventArgs e)
+    {
+        holder.Visible = false;
+        System.Web.UI.Timer timer = part.FindControl(part.ID + "_WelreTixTimer1") as System.Web.UI.Timer;
+        if (timer != null)
+            ClientScript.RegisterStartupScript(GetType(), "refresh", "setTimeout(function () { " + ClientScript.GetPostBackEventReference(timer, "") + "; }, " + timer.Interval + ");", true);
     }
 
     // Called while the page renders: the web part's controls may only render then.
@@ -42,6 +56,7 @@
 <body>
     <form runat="server">
         <asp:ScriptManager runat="server" />
+        <asp:PlaceHolder ID="holder" runat="server" />
         <%= WebPartHtml() %>
     </form>
 </body>
