@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
 using TwitterApi;
@@ -39,6 +41,16 @@ namespace IxtaTo.Tests
         public string Page(string query)
         {
             return host.Get("default.aspx", query);
+        }
+
+        /// <summary>The HTML of default.aspx posted back from <paramref name="before"/>: its hidden inputs, with the given event target.</summary>
+        public string PostBack(string query, string before, string eventTarget)
+        {
+            StringBuilder body = new StringBuilder("__EVENTTARGET=" + HttpUtility.UrlEncode(eventTarget));
+            foreach (Match input in Regex.Matches(before, "<input type=\"hidden\"[^>]*? name=\"([^\"]+)\"[^>]*? value=\"([^\"]*)\""))
+                if (input.Groups[1].Value != "__EVENTTARGET")
+                    body.Append("&" + HttpUtility.UrlEncode(input.Groups[1].Value) + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(input.Groups[2].Value)));
+            return host.Post("default.aspx", query, body.ToString());
         }
 
         /// <summary>Runs <paramref name="test"/> with the stand-in's data file changed.</summary>
@@ -89,9 +101,48 @@ namespace IxtaTo.Tests
             return html.ToString();
         }
 
+        public string Post(string page, string query, string body)
+        {
+            StringWriter html = new StringWriter();
+            HttpRuntime.ProcessRequest(new PostRequest(page, query, html, Encoding.UTF8.GetBytes(body)));
+            return html.ToString();
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;
+        }
+    }
+
+    public class PostRequest : SimpleWorkerRequest
+    {
+        private readonly byte[] body;
+
+        public PostRequest(string page, string query, TextWriter output, byte[] body) : base(page, query, output)
+        {
+            this.body = body;
+        }
+
+        public override string GetHttpVerbName()
+        {
+            return "POST";
+        }
+
+        public override byte[] GetPreloadedEntityBody()
+        {
+            return body;
+        }
+
+        public override bool IsEntireEntityBodyIsPreloaded()
+        {
+            return true;
+        }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            if (index == HeaderContentType) return "application/x-www-form-urlencoded";
+            if (index == HeaderContentLength) return body.Length.ToString();
+            return base.GetKnownRequestHeader(index);
         }
     }
 }

@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace IxtaTo.Tests
@@ -164,6 +166,40 @@ namespace IxtaTo.Tests
             Assert.Contains("<td class=AETWtext style='color:red;font-size:12px;font-weight:bold'>", html);
             Assert.Contains("Shipping the new build", html);
             Assert.DoesNotContain("Anyone tried", html);
+        }
+
+        private void WithNewTweet(string text, Action test)
+        {
+            site.WithData("\"tweets\": [", "\"tweets\": [ { \"id\": \"1007\", \"user\": \"dave\", \"text\": \"" + text + "\", \"created_at\": \""
+                + DateTime.UtcNow.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\" },", test);
+        }
+
+        [Fact]
+        public void Refresh_TheTimersTickAsksTwitterAnew()
+        {
+            const string query = "wp=1&h=400&search=slides&CacheDuration=0";
+            string page = site.Page(query);
+            int searches = Searches("slides");
+            WithNewTweet("More slides tomorrow", () =>
+            {
+                AssertInOrder(site.PostBack(query, page, "tw$tw_WelreTixTimer1"), "More slides tomorrow", "Slides from the");
+                // the tick asks Twitter, then the render writes the tweets
+                Assert.Equal(searches + 2, Searches("slides"));
+            });
+        }
+
+        [Fact]
+        public void Replay_APostbackMarksTheNewTweets_AndShowsTheLastUpdatesOlderTweetsWithTheirOwnTime()
+        {
+            const string query = "wp=1&h=400&search=%23dotnet&NbrItems=2&CacheDuration=0";
+            string page = site.Page(query);
+            string age = Regex.Match(page, @"Anyone tried the new.*?(&nbsp;){4}([^<]+)</div>").Groups[2].Value;
+            WithNewTweet("News on #dotnet today", () =>
+            {
+                string html = site.PostBack(query, page, "");
+                AssertInOrder(html, "News on ", "1 new tweet", "Shipping the new build", "Anyone tried the new");
+                Assert.Matches(@"Anyone tried the new.*?(&nbsp;){4}" + age + "</div>", html);
+            });
         }
 
         [Fact]
