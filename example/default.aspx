@@ -1,4 +1,5 @@
 <%@ Page Language="C#" %>
+<%@ Import Namespace="System.Collections" %>
 <%@ Import Namespace="System.ComponentModel" %>
 <%@ Import Namespace="System.IO" %>
 <%@ Import Namespace="System.Reflection" %>
@@ -24,6 +25,9 @@
 
     protected void Page_Load(object sender, EventArgs e)
     {
+        // Mono's Cache leaves the timer entry of an item that is replaced after it expired, and that entry later removes
+        // the new item (the web part's "_Count" one). Reading every item first removes the expired ones for good.
+        foreach (DictionaryEntry item in Cache) Cache.Get((string)item.Key);
         part.FindControl("tw"); // builds the web part's children (CreateChildControls)
         if (Request.QueryString["edit"] == "1") editors = part.CreateEditorParts(); // edit mode: the editor zone asks for them
     }
@@ -55,7 +59,8 @@
 </head>
 <body>
     <form runat="server">
-        <asp:ScriptManager runat="server" />
+        <%-- without the web part's update panel in the page, ASP.NET AJAX's partial rendering would turn the timer's postback into one that updates nothing --%>
+        <asp:ScriptManager runat="server" EnablePartialRendering="false" />
         <asp:PlaceHolder ID="holder" runat="server" />
         <%= WebPartHtml() %>
     </form>
