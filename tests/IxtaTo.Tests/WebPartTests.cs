@@ -203,12 +203,22 @@ namespace IxtaTo.Tests
         }
 
         [Fact]
+        public void PostBack_AnsweredFromTheCache_GivesTheEditorTheRateFiguresOfTheHiddenFields()
+        {
+            const string query = "wp=1&h=400&search=today&edit=1&CacheDuration=5";
+            string page = site.Page(query);
+            string html = site.PostBack(query, page, "");
+            Assert.Equal(1, Searches("today"));
+            Assert.Matches(@"Updated [^<]+:<br>\d+ remaining Twitter requests until", html);
+        }
+
+        [Fact]
         public void Disabled_WritesNothing_AndSpfxAddsTheFrameResizeScript()
         {
             string off = site.Page("wp=1&h=400&search=Slides&AEdisabled=1");
             Assert.DoesNotContain("AETwittAnimate", off);
-            // the web part's place, between the ScriptManager's script and the page's last script, stays empty
-            Assert.Matches(@"_updateControls\(.*\);\s*//\]\]\s*</script>\s*<script type=""text/javascript"">//<!\[CDATA\[\s*Sys\.Application\.initialize", off);
+            // the web part's place, between the ScriptManager's last script and the page's last script, stays empty
+            Assert.Matches(@"ScriptResource\.axd[^""]*"" type=""text/javascript""></script>\s*<script type=""text/javascript"">//<!\[CDATA\[\s*Sys\.Application\.initialize", off);
 
             Assert.Contains("window.parent.document.getElementById('AEIF_7').height=document.getElementById('tw').scrollHeight", site.Page("wp=1&search=Slides&ifr=7"));
         }
