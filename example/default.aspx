@@ -59,7 +59,7 @@
 </head>
 <body>
     <form runat="server">
-        <%-- without the web part's update panel in the page, ASP.NET AJAX's partial rendering would turn the timer's postback into one that updates nothing --%>
+        <%-- the web part is hidden in the control tree: a partial (asynchronous) postback of its timer would update nothing --%>
         <asp:ScriptManager runat="server" EnablePartialRendering="false" />
         <asp:PlaceHolder ID="holder" runat="server" />
         <%= WebPartHtml() %>
