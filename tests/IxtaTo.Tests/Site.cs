@@ -40,7 +40,7 @@ namespace IxtaTo.Tests
         /// <summary>The HTML of default.aspx for the given query string.</summary>
         public string Page(string query)
         {
-            return host.Get("default.aspx", query);
+            return host.Request("default.aspx", query, null);
         }
 
         /// <summary>The HTML of default.aspx posted back from <paramref name="before"/>: its hidden inputs, with the given event target.</summary>
@@ -50,7 +50,7 @@ namespace IxtaTo.Tests
             foreach (Match input in Regex.Matches(before, "<input type=\"hidden\"[^>]*? name=\"([^\"]+)\"[^>]*? value=\"([^\"]*)\""))
                 if (input.Groups[1].Value != "__EVENTTARGET")
                     body.Append("&" + HttpUtility.UrlEncode(input.Groups[1].Value) + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(input.Groups[2].Value)));
-            return host.Post("default.aspx", query, body.ToString());
+            return host.Request("default.aspx", query, body.ToString());
         }
 
         /// <summary>Runs <paramref name="test"/> with the stand-in's data file changed.</summary>
@@ -94,17 +94,11 @@ namespace IxtaTo.Tests
 
     public class PageHost : MarshalByRefObject
     {
-        public string Get(string page, string query)
+        /// <summary>The page's HTML: a GET, or with a <paramref name="body"/> a form's POST.</summary>
+        public string Request(string page, string query, string body)
         {
             StringWriter html = new StringWriter();
-            HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, query, html));
-            return html.ToString();
-        }
-
-        public string Post(string page, string query, string body)
-        {
-            StringWriter html = new StringWriter();
-            HttpRuntime.ProcessRequest(new PostRequest(page, query, html, Encoding.UTF8.GetBytes(body)));
+            HttpRuntime.ProcessRequest(body == null ? new SimpleWorkerRequest(page, query, html) : new PostRequest(page, query, html, Encoding.UTF8.GetBytes(body)));
             return html.ToString();
         }
 
