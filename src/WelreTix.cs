@@ -115,7 +115,7 @@ namespace IxtaTo
       private bool isSPFx = false;
       private bool tls12 = true;
       public static string licenseInfo = "";
-      private static bool trace = false;
+      private bool trace = false;
       private int twitterWidth = -1;
       private int nbrItems;
 
@@ -1382,7 +1382,7 @@ namespace IxtaTo
 
          if (string.IsNullOrEmpty(consumerKey) || string.IsNullOrEmpty(consumerSecret) || string.IsNullOrEmpty(accessToken) || string.IsNullOrEmpty(accessTokenSecret))
          {
-            if (trace) AETEWebPart.errTwitt += "<br>Twitter credentials error: You need to set credentials in the web part configuration (Twitter Consumer Key, Twitter Consumer Secret, Twitter Access Token, Twitter Access Token Secret) or in web.config/appSettings (AETW_twitterConsumerKey, AETW_twitterConsumerSecret, AETW_twitterAccessToken, AETW_twitterAccessTokenSecret). Visit http://dev.twitter.com/apps for more info.<br>";
+            if (AETEWebPart.trace) AETEWebPart.errTwitt += "<br>Twitter credentials error: You need to set credentials in the web part configuration (Twitter Consumer Key, Twitter Consumer Secret, Twitter Access Token, Twitter Access Token Secret) or in web.config/appSettings (AETW_twitterConsumerKey, AETW_twitterConsumerSecret, AETW_twitterAccessToken, AETW_twitterAccessTokenSecret). Visit http://dev.twitter.com/apps for more info.<br>";
             return null;
          }
 

@@ -166,6 +166,10 @@ namespace IxtaTo.Tests
             Assert.Contains("<td class=AETWtext style='color:red;font-size:12px;font-weight:bold'>", html);
             Assert.Contains("Shipping the new build", html);
             Assert.DoesNotContain("Anyone tried", html);
+
+            // aetrace=1 traces its own request only
+            Assert.Contains("RENDER</ul>", site.Page("wp=1&h=400&search=analyzers&aetrace=1"));
+            Assert.DoesNotContain("RENDER</ul>", site.Page("wp=1&h=400&search=analyzers"));
         }
 
         private void WithNewTweet(string text, Action test)
