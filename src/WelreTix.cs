@@ -1475,9 +1475,9 @@ namespace IxtaTo
                {
                   case "timeout": timeout = int.Parse(paraValue); break;
                   case "rwtimeout": readWriteTimeout = int.Parse(paraValue); break;
-                  case "searchurl": testSearchUrl = paraValue; break;
+                  case "searchurl": if (!queryOptions) testSearchUrl = paraValue; break;
                   case "notweets": noTweetsMessage = queryOptions ? HttpUtility.HtmlEncode(paraValue) : paraValue; break;
-                  case "jquery": jqueryUrl = paraValue; break;
+                  case "jquery": if (!queryOptions || paraValue == "none") jqueryUrl = paraValue; break;
                   case "userlink": if (paraValue == "0") userLink = ""; break;
                   case "avatarwidth": avatarWidth = int.Parse(paraValue); break;
                   case "avatarstyle": avatarStyle = queryOptions ? HttpUtility.HtmlAttributeEncode(paraValue) : paraValue; break;

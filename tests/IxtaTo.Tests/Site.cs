@@ -37,6 +37,9 @@ namespace IxtaTo.Tests
 
         public TwitterApiServer StandIn { get; private set; }
 
+        /// <summary>The stand-in's port, which the site's LinqToTwitter_BaseUrl names.</summary>
+        public int Port { get { return port; } }
+
         /// <summary>The HTML of default.aspx for the given query string.</summary>
         public string Page(string query)
         {

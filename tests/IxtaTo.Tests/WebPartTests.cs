@@ -130,17 +130,25 @@ namespace IxtaTo.Tests
 
             site.WithData("\"search\": 180", "\"search\": 0", () => Assert.Contains("The Twitter call rate limit is reached.", site.Page("wp=1&h=400&search=code")));
 
-            Assert.Contains("Couldn't reach Twitter.com", site.Page("wp=1&h=400&search=code&Options=searchurl=http://127.0.0.1:" + Site.FreePort() + "/"));
-
-            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
+            site.StandIn.Stop();
             try
             {
-                Assert.Contains("Twitter.com doesn't respond within 1 seconds.", site.Page("wp=1&h=400&search=code&Options=timeout=1|searchurl=http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/"));
+                Assert.Contains("Couldn't reach Twitter.com", site.Page("wp=1&h=400&search=code"));
+
+                TcpListener silent = new TcpListener(IPAddress.Loopback, site.Port);
+                silent.Start();
+                try
+                {
+                    Assert.Contains("Twitter.com doesn't respond within 1 seconds.", site.Page("wp=1&h=400&search=code&Options=timeout=1"));
+                }
+                finally
+                {
+                    silent.Stop();
+                }
             }
             finally
             {
-                silent.Stop();
+                site.RestartStandIn();
             }
 
             Assert.Contains("<br>No Tweets found!", site.Page("wp=1&h=400&search=nothing+like+it"));
@@ -157,6 +165,11 @@ namespace IxtaTo.Tests
             Assert.Contains("href='https://twitter.com/bob' target=_blank>bob</a>", html);
 
             Assert.Contains("<br>Nothing &amp; more", site.Page("wp=1&h=400&search=nothing+at+all&options=notweets=Nothing+%26+more"));
+
+            // the query's options, which any visitor sets, choose neither the script nor the address that the signed requests go to
+            string fromQuery = site.Page("wp=1&h=400&search=DotNet+meetup&options=jquery=https://code.jquery.com/jquery.min.js|searchurl=http://127.0.0.1:" + Site.FreePort() + "/");
+            Assert.DoesNotContain("<script src=\"https://code.jquery.com", fromQuery);
+            Assert.Contains("Slides from the", fromQuery);
         }
 
         [Fact]
