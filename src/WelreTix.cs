@@ -559,8 +559,8 @@ namespace IxtaTo
                   if (i == ent.HashTagEntities[ixHash].Start)
                   {
                      if (ent.HashTagEntities[ixHash].End > (cont.Length - 1)) ent.HashTagEntities[ixHash].End = (cont.Length - 1);
-                     if (trace) dmp += "<br>ent.HashTagEntities[ixHash].Start=" + ent.HashTagEntities[ixHash].Start + " - " + ent.HashTagEntities[ixHash].End + ": " + ent.HashTagEntities[ixHash].Tag + ", Substring=" + cont.Substring(ent.HashTagEntities[ixHash].Start, ent.HashTagEntities[ixHash].End - ent.HashTagEntities[ixHash].Start + 1);
-                     r += "<a href='https://twitter.com/search?q=%23" + ent.HashTagEntities[ixHash].Tag + "' " + targetBlank + ">#" + ent.HashTagEntities[ixHash].Tag + "</a> ";
+                     if (trace) dmp += "<br>" + HttpUtility.HtmlEncode("ent.HashTagEntities[ixHash].Start=" + ent.HashTagEntities[ixHash].Start + " - " + ent.HashTagEntities[ixHash].End + ": " + ent.HashTagEntities[ixHash].Tag + ", Substring=" + cont.Substring(ent.HashTagEntities[ixHash].Start, ent.HashTagEntities[ixHash].End - ent.HashTagEntities[ixHash].Start + 1));
+                     r += "<a href='https://twitter.com/search?q=%23" + HttpUtility.HtmlEncode(ent.HashTagEntities[ixHash].Tag) + "' " + targetBlank + ">#" + HttpUtility.HtmlEncode(ent.HashTagEntities[ixHash].Tag) + "</a> ";
                      i = ent.HashTagEntities[ixHash].End + 1;
                      ixHash++;
                      continue;
@@ -575,8 +575,8 @@ namespace IxtaTo
                   if (ent.UrlEntities[ixUrl].End > (cont.Length - 1)) ent.UrlEntities[ixUrl].End = (cont.Length - 1);
                   if (i == ent.UrlEntities[ixUrl].Start)
                   {
-                     if (trace) dmp += "<br>ent.UrlEntities[ixUrl].Start=" + ent.UrlEntities[ixUrl].Start + " - " + ent.UrlEntities[ixUrl].End + ": " + ent.UrlEntities[ixUrl].Url + ", Substring=" + cont.Substring(ent.UrlEntities[ixUrl].Start, ent.UrlEntities[ixUrl].End - ent.UrlEntities[ixUrl].Start + 1);
-                     r += "<a href='" + ent.UrlEntities[ixUrl].Url.Replace("http://t.co", "https://t.co") + "' " + targetBlank + ">" + ent.UrlEntities[ixUrl].DisplayUrl + "</a> ";
+                     if (trace) dmp += "<br>" + HttpUtility.HtmlEncode("ent.UrlEntities[ixUrl].Start=" + ent.UrlEntities[ixUrl].Start + " - " + ent.UrlEntities[ixUrl].End + ": " + ent.UrlEntities[ixUrl].Url + ", Substring=" + cont.Substring(ent.UrlEntities[ixUrl].Start, ent.UrlEntities[ixUrl].End - ent.UrlEntities[ixUrl].Start + 1));
+                     r += "<a href='" + HttpUtility.HtmlEncode(ent.UrlEntities[ixUrl].Url.Replace("http://t.co", "https://t.co")) + "' " + targetBlank + ">" + HttpUtility.HtmlEncode(ent.UrlEntities[ixUrl].DisplayUrl) + "</a> ";
                      i = ent.UrlEntities[ixUrl].End + 1;
                      ixUrl++;
                      continue;
@@ -591,9 +591,9 @@ namespace IxtaTo
                   if (ent.MediaEntities[ixMedia].End > (cont.Length - 1)) ent.MediaEntities[ixMedia].End = (cont.Length - 1);
                   if (i == ent.MediaEntities[ixMedia].Start)
                   {
-                     url = ent.MediaEntities[ixMedia].MediaUrlHttps;
-                     if (trace) dmp += "<br>ent.MediaEntities[ixMedia].Start=" + ent.MediaEntities[ixMedia].Start + " - " + ent.MediaEntities[ixMedia].End + ": " + url + ", Substring=" + cont.Substring(ent.MediaEntities[ixMedia].Start, ent.MediaEntities[ixMedia].End - ent.MediaEntities[ixMedia].Start + 1);
-                     string mu = ent.MediaEntities[ixMedia].DisplayUrl;
+                     url = HttpUtility.HtmlEncode(ent.MediaEntities[ixMedia].MediaUrlHttps);
+                     if (trace) dmp += "<br>ent.MediaEntities[ixMedia].Start=" + ent.MediaEntities[ixMedia].Start + " - " + ent.MediaEntities[ixMedia].End + ": " + url + ", Substring=" + HttpUtility.HtmlEncode(cont.Substring(ent.MediaEntities[ixMedia].Start, ent.MediaEntities[ixMedia].End - ent.MediaEntities[ixMedia].Start + 1));
+                     string mu = HttpUtility.HtmlEncode(ent.MediaEntities[ixMedia].DisplayUrl);
                      string muL = url.ToLower();
                      if (_ShowPictures) if (muL.EndsWith(".png") || muL.EndsWith(".jpg") || muL.EndsWith(".gif"))
                      {
@@ -619,21 +619,21 @@ namespace IxtaTo
                   if (ent.UserMentionEntities[ixUser].End > (cont.Length - 1)) ent.UserMentionEntities[ixUser].End = (cont.Length - 1);
                   if (i == ent.UserMentionEntities[ixUser].Start)
                   {
-                     if (trace) dmp += "<br>ent.UserMentionEntities[ixUser].Start=" + ent.UserMentionEntities[ixUser].Start + " - " + ent.UserMentionEntities[ixUser].End + ": " + ent.UserMentionEntities[ixUser].ScreenName + ", Substring=" + cont.Substring(ent.UserMentionEntities[ixUser].Start, ent.UserMentionEntities[ixUser].End - ent.UserMentionEntities[ixUser].Start + 1);
-                     r += "<a href='https://twitter.com/intent/user?screen_name=" + ent.UserMentionEntities[ixUser].ScreenName + "' " + targetBlank + ">@" + ent.UserMentionEntities[ixUser].ScreenName + "</a> ";
+                     if (trace) dmp += "<br>" + HttpUtility.HtmlEncode("ent.UserMentionEntities[ixUser].Start=" + ent.UserMentionEntities[ixUser].Start + " - " + ent.UserMentionEntities[ixUser].End + ": " + ent.UserMentionEntities[ixUser].ScreenName + ", Substring=" + cont.Substring(ent.UserMentionEntities[ixUser].Start, ent.UserMentionEntities[ixUser].End - ent.UserMentionEntities[ixUser].Start + 1));
+                     r += "<a href='https://twitter.com/intent/user?screen_name=" + HttpUtility.HtmlEncode(ent.UserMentionEntities[ixUser].ScreenName) + "' " + targetBlank + ">@" + HttpUtility.HtmlEncode(ent.UserMentionEntities[ixUser].ScreenName) + "</a> ";
                      i = ent.UserMentionEntities[ixUser].End + 1;
                      ixUser++;
                      continue;
                   }
                }
 
-               // Just copy to the end of the whole text OR to the beginning of the next entity
+               // Copy to the end of the whole text OR to the beginning of the next entity, HTML-encoded (Twitter sends it escaped: decoded first, it is not escaped twice)
                errLoc = "Copy Content";
                if (ixHash >= ent.HashTagEntities.Count && ixUrl >= ent.UrlEntities.Count && ixMedia >= ent.MediaEntities.Count && ixUser >= ent.UserMentionEntities.Count)
                { 
                    thisEntityStart = cont.Length;
                }
-               r += cont.Substring(i, thisEntityStart - i);
+               r += HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(cont.Substring(i, thisEntityStart - i)));
                i = thisEntityStart;
             }
          }
@@ -1170,7 +1170,7 @@ namespace IxtaTo
                   TextReader Reader2 = new StringReader(hiddenF4_LastLinq.Value);
                   Tweets2 = (AETweet[])Serializer2.Deserialize(Reader2);
                   
-                  if (trace) dmp += "<br>From hidden fields: TweetCounts2=" + Tweets2_Count + ", Tweets2[" + (Tweets2_Count-1) + "].status.User.Name=" + Tweets2[Tweets2_Count-1].status.User.Name;
+                  if (trace) dmp += "<br>From hidden fields: TweetCounts2=" + Tweets2_Count + ", Tweets2[" + (Tweets2_Count-1) + "].status.User.Name=" + HttpUtility.HtmlEncode(Tweets2[Tweets2_Count-1].status.User.Name);
                   if (trace) ccc += "From Last hidden field:<br>";
 
                   // Display part returned with last full update
@@ -1182,7 +1182,7 @@ namespace IxtaTo
                   {
                      if (_ReplyLink || _ReTweetLink || _FavoriteLink)
                      {
-                        statusID = Tweets2[i].status.StatusID;
+                        statusID = HttpUtility.HtmlEncode(Tweets2[i].status.StatusID);
                         if (!string.IsNullOrEmpty(statusID))
                         {
                            greyColor = "#657786";
@@ -1217,10 +1217,10 @@ namespace IxtaTo
                      }
                      else
                      {
-                        updater = Tweets2[i].status.User.ProfileImageUrlHttps;
+                        updater = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrlHttps);
                         if (string.IsNullOrEmpty(updater))
                         {
-                           updater = Tweets2[i].status.User.ProfileImageUrl;
+                           updater = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrl);
                            if (trace) dmp += "<br><font color=red>ProfileImageUrl=" + updater + "</font>";
                         }
                      }
@@ -1243,7 +1243,7 @@ namespace IxtaTo
                         // Get user name
 
                         errLoc = "Get ScreenName from hidden field";
-                        userName = Tweets2[i].status.User.Identifier.ScreenName;
+                        userName = HttpUtility.HtmlEncode(Tweets2[i].status.User.Identifier.ScreenName);
                         uri = "https://twitter.com/" + userName;
                         string profileUri = "https://twitter.com/" + userLink + userName;
                         if (firstItem && trace) dmp += "<br>New Tweet: Last update=" + lastDT + ", updated=" + upDT;

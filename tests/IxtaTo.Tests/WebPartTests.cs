@@ -209,12 +209,14 @@ namespace IxtaTo.Tests
         public void Replay_APostbackMarksTheNewTweets_AndShowsTheLastUpdatesOlderTweetsWithTheirOwnTime()
         {
             const string query = "wp=1&h=400&search=%23dotnet&NbrItems=2&CacheDuration=0";
-            string page = site.Page(query);
+            string page = null;
+            site.WithData("analyzers?", "analyzers for List<T>?", () => page = site.Page(query));
             string age = Regex.Match(page, @"Anyone tried the new.*?(&nbsp;){4}([^<]+)</div>").Groups[2].Value;
             WithNewTweet("News on #dotnet today", () =>
             {
                 string html = site.PostBack(query, page, "");
                 AssertInOrder(html, "News on ", "1 new tweet", "Shipping the new build", "Anyone tried the new");
+                Assert.Contains(" analyzers for List&lt;T&gt;? ", html);
                 Assert.Matches(@"Anyone tried the new.*?(&nbsp;){4}" + age + "</div>", html);
             });
         }
