@@ -545,7 +545,7 @@ namespace IxtaTo
          {
             if (trace) dmp += "<br>" + errLoc + ", count Hash Tags=" + ent.HashTagEntities.Count + ", count Url Tags=" + ent.UserMentionEntities.Count + ", count Url Tags=" + ent.MediaEntities.Count + ", count User Tags=" + ent.UserMentionEntities.Count;
             int ixHash = 0; int ixUrl = 0; int ixMedia = 0; int ixUser = 0;
-            int thisEntityStart;;
+            int thisEntityStart;
             string url;
             for (int i = 0; i < cont.Length; )
             {
@@ -1068,7 +1068,7 @@ namespace IxtaTo
                         if (trace) dmp += "<br>Update last_updated hidden field: old value=" + lastDT + ", new value=" + upDT;
                         hiddenF1_ID.Value = cachetag + "_" + updatePanel.ClientID;
                         hiddenF2_Time.Value = upDT.ToString();
-                        firstDivId = "id='AETwitterWPDiv_" + this.ID + "_1'";
+                        firstDivId = "id='" + DivIdPrefix + this.ID + "_1'";
                      }
                      mustInit = false;
                   }
@@ -1091,7 +1091,7 @@ namespace IxtaTo
                      {
                         if (firstItem)
                         {
-                           ccc += "<div id='AETwitterWPDiv_" + this.ID + "_" + (cntTweets + 1) + "'><table border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
+                           ccc += "<div id='" + DivIdPrefix + this.ID + "_" + (cntTweets + 1) + "'><table border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
                         }
                      }
                      
@@ -1587,7 +1587,7 @@ namespace IxtaTo
                "   TwittAnimateStep(" + CCCNbrItems + ");\n" +
                // Slide up
                "   function TwittAnimateStep(AETwittDivId) {\n" +
-               "       var DivID = '#AETwitterWPDiv_" + this.ID + "_' + AETwittDivId;\n" +
+               "       var DivID = '#" + DivIdPrefix + this.ID + "_' + AETwittDivId;\n" +
                "       if (" + JQToken + "(DivID).length>0) {\n" +
                "           " + JQToken + "(DivID).slideDown(1000,function() {if (AETwittDivId>1) setTimeout(function() {TwittAnimateStep(AETwittDivId - 1);},1000);});\n" +
                "       }\n" +
@@ -1598,7 +1598,7 @@ namespace IxtaTo
 
                // Reset slide up
                "   function TwittHide(AETwittDivId) {\n" +
-               "       var DivID = '#AETwitterWPDiv_" + this.ID + "_' + AETwittDivId;\n" +
+               "       var DivID = '#" + DivIdPrefix + this.ID + "_' + AETwittDivId;\n" +
                "       if (" + JQToken + "(DivID).length>0) {\n" +
                "           " + JQToken + "(DivID).hide();\n" +
                "           if (AETwittDivId<=" + CCCNbrItems + ") TwittHide(AETwittDivId + 1);\n" +
