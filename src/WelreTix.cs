@@ -659,7 +659,7 @@ namespace IxtaTo
          if (nbrItems != 9999) nbrRequested = nbrItems;
          string cachetag = twitterWhat + "_" + nbrRequested + "_" + _CacheDuration;
          string cachet = "AETwitterEP_" + cachetag;
-         bool firstItem = false;    // true while the displayed tweets are new
+         bool isNew = false;    // true while the displayed tweets are new
          string tw = twitterWidth.ToString() + "px";
          if (twitterWidth == -1) tw = "100%";
          DateTime lastUpd = DateTime.UtcNow;
@@ -684,7 +684,7 @@ namespace IxtaTo
          string statusID = "";
          string errLoc = "";
          string twitterContent = "";
-         string updater = "";
+         string avatarUrl = "";
          string ll = "";
          string uri = "";
          int Tweets1_Count = 0;
@@ -996,7 +996,7 @@ namespace IxtaTo
                else if (!string.IsNullOrEmpty(_TweetBG)) cs = "background-color: #" + _TweetBG + ";";
                int cntTweets = 0;
                int cntNew = 0;
-               string OldUpDateTimeHidField = hiddenF1_ID.Value;
+               string oldHiddenID = hiddenF1_ID.Value;
                if (string.IsNullOrEmpty(hiddenF1_ID.Value)) hiddenF1_ID.Value = cachetag + "_" + updatePanel.ClientID;
 
                errLoc = "Loop Tweets";
@@ -1027,7 +1027,7 @@ namespace IxtaTo
                   if (!string.IsNullOrEmpty(twitterContent))
                   {
                      errLoc = "Parse Tags";
-                     if (trace) dmp += "<br><br>Result Changed: " + firstItem + ", content.Length=" + cc.Length;
+                     if (trace) dmp += "<br><br>Result Changed: " + isNew + ", content.Length=" + cc.Length;
                      cc = ParseTweetEntities(Tweets1[i].status.Entities, twitterContent);
                      errLoc = "Fix non SSL links";
                   }
@@ -1037,15 +1037,15 @@ namespace IxtaTo
                   errLoc = "Parse image";
                   if (isHidden)
                   {
-                     updater = "/_layouts/images/IxtaTo/twitter.png";
+                     avatarUrl = "/_layouts/images/IxtaTo/twitter.png";
                   }
                   else
                   {
-                     updater = Tweets1[i].status.User.ProfileImageUrlHttps;
-                     if (string.IsNullOrEmpty(updater))
+                     avatarUrl = Tweets1[i].status.User.ProfileImageUrlHttps;
+                     if (string.IsNullOrEmpty(avatarUrl))
                      {
-                        updater = Tweets1[i].status.User.ProfileImageUrl;
-                        if (trace) dmp += "<br><font color=red>ProfileImageUrl=" + updater + "</font>";
+                        avatarUrl = Tweets1[i].status.User.ProfileImageUrl;
+                        if (trace) dmp += "<br><font color=red>ProfileImageUrl=" + avatarUrl + "</font>";
                      }
                   }
 
@@ -1062,8 +1062,8 @@ namespace IxtaTo
                         lastDT = DateTime.Parse(hiddenF2_Time.Value);
                         if (trace) dmp += "<br><font color=red>Get last_updated from hidden field: " + lastDT + "</font>";
                      }
-                     firstItem = upDT.CompareTo(lastDT) > 0;
-                     if (firstItem)
+                     isNew = upDT.CompareTo(lastDT) > 0;
+                     if (isNew)
                      {
                         if (trace) dmp += "<br>Update last_updated hidden field: old value=" + lastDT + ", new value=" + upDT;
                         hiddenF1_ID.Value = cachetag + "_" + updatePanel.ClientID;
@@ -1074,9 +1074,9 @@ namespace IxtaTo
                   }
                   else
                   {
-                     bool prevItem = firstItem;
-                     firstItem = upDT.CompareTo(lastDT) > 0;
-                     if (prevItem && !firstItem && _ShowNbrTweets)
+                     bool prevIsNew = isNew;
+                     isNew = upDT.CompareTo(lastDT) > 0;
+                     if (prevIsNew && !isNew && _ShowNbrTweets)
                      {
                         ccc += "</table><table class=AETWfooter width=100% style='" + cs + "'><tr><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td><td width=30% >";
                         if (_ShowNbrTweets) ccc += "<div style='text-align:center;" + cs + fontColorStyle + "'><nobreak>&nbsp;" + cntTweets + " new tweet" + (cntTweets == 1 ? "" : "s") + "&nbsp;<nobreak></div>";
@@ -1087,15 +1087,15 @@ namespace IxtaTo
                         ccc += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>";
                      }
 
-                     if (prevItem)
+                     if (prevIsNew)
                      {
-                        if (firstItem)
+                        if (isNew)
                         {
                            ccc += "<div id='" + DivIdPrefix + this.ID + "_" + (cntTweets + 1) + "'><table border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
                         }
                      }
                      
-                     if (!firstItem)
+                     if (!isNew)
                      {
                         ccc += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
                      }
@@ -1105,8 +1105,8 @@ namespace IxtaTo
                   
                   errLoc = "Counters";
                   cntTweets++;
-                  if (firstItem) cntNew++;
-                  if (trace) dmp += ", Result Changed: " + firstItem;
+                  if (isNew) cntNew++;
+                  if (trace) dmp += ", Result Changed: " + isNew;
 
                   // Get Tweet time
 
@@ -1119,7 +1119,7 @@ namespace IxtaTo
                   uri = "https://twitter.com/" + userName;
                   if (trace) dmp += "<br>uri=" + uri;
                   if (trace) dmp += "<br>Name=" + userName;
-                  if (firstItem && trace) dmp += "<br>New Tweet: Last update=" + lastDT + ", updated=" + upDT;
+                  if (isNew && trace) dmp += "<br>New Tweet: Last update=" + lastDT + ", updated=" + upDT;
 
                   // Build output HTML
                   
@@ -1129,7 +1129,7 @@ namespace IxtaTo
                   {
                      string avaSize = avatarWidth.ToString();
                      if (floatAvatar) avaSize = "100%";
-                     ccc += "<td valign=top width=" + avaSize + " style='" + fontColorStyle + tcss + "'><a href='" + uri + "' target=_blank><img src='" + updater + "' style='border:0px;padding: 5px 5px 5px 5px;border-radius:50%;" + avatarStyle + "' align='left'" + c + " ></a>";
+                     ccc += "<td valign=top width=" + avaSize + " style='" + fontColorStyle + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 5px 5px 5px 5px;border-radius:50%;" + avatarStyle + "' align='left'" + c + " ></a>";
                      if (!floatAvatar) ccc += "<br></td>";
                   }
                   if (!floatAvatar) ccc += "<td class=AETWtext style='" + fontColorStyle + tcss + "'>";
@@ -1157,7 +1157,7 @@ namespace IxtaTo
                // Moved here since it should not override last rate info update from cache.
                // Built last Linq from Hidden Fileds "into Web Part Editor box" 
 
-               if (!string.IsNullOrEmpty(hiddenF5_LastLinqCount.Value) && OldUpDateTimeHidField == cachetag + "_" + updatePanel.ClientID)
+               if (!string.IsNullOrEmpty(hiddenF5_LastLinqCount.Value) && oldHiddenID == cachetag + "_" + updatePanel.ClientID)
                {
                   if (trace) dmp += "<br>From Last hidden field: ";
 
@@ -1175,7 +1175,7 @@ namespace IxtaTo
 
                   // Display part returned with last full update
 
-                  int cntErr = 0;
+                  int cntReplayed = 0;
                   mustInit = true;
                   errLoc = "Loop Tweets in hidden fields";
                   for (int i = 0; i < Tweets2_Count; ++i)
@@ -1213,15 +1213,15 @@ namespace IxtaTo
                      errLoc = "Parse image from hidden field";
                      if (isHidden)
                      {
-                        updater = "/_layouts/images/IxtaTo/twitter.png";
+                        avatarUrl = "/_layouts/images/IxtaTo/twitter.png";
                      }
                      else
                      {
-                        updater = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrlHttps);
-                        if (string.IsNullOrEmpty(updater))
+                        avatarUrl = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrlHttps);
+                        if (string.IsNullOrEmpty(avatarUrl))
                         {
-                           updater = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrl);
-                           if (trace) dmp += "<br><font color=red>ProfileImageUrl=" + updater + "</font>";
+                           avatarUrl = HttpUtility.HtmlEncode(Tweets2[i].status.User.ProfileImageUrl);
+                           if (trace) dmp += "<br><font color=red>ProfileImageUrl=" + avatarUrl + "</font>";
                         }
                      }
 
@@ -1234,7 +1234,7 @@ namespace IxtaTo
                      {
                         if (!mustInit) ccc += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>"; else mustInit = false;
                         ccc += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
-                        cntErr++;
+                        cntReplayed++;
 
                         // Get tweet time
 
@@ -1246,24 +1246,24 @@ namespace IxtaTo
                         userName = HttpUtility.HtmlEncode(Tweets2[i].status.User.Identifier.ScreenName);
                         uri = "https://twitter.com/" + userName;
                         string profileUri = "https://twitter.com/" + userLink + userName;
-                        if (firstItem && trace) dmp += "<br>New Tweet: Last update=" + lastDT + ", updated=" + upDT;
+                        if (isNew && trace) dmp += "<br>New Tweet: Last update=" + lastDT + ", updated=" + upDT;
                         LastUpdated = lastDT + ts;
 
                         // Build output HTML
 
                         ccc += "<tr style='" + cs + "'>";
-                        if (_Avatars) ccc += "<td valign=top width=50 style='" + tcss + "'><a href='" + uri + "' target=_blank><img src='" + updater + "' style='border:0px;padding: 3px 3px 3px 3px;' align='left'" + c + "></a><br></td>";
+                        if (_Avatars) ccc += "<td valign=top width=50 style='" + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 3px 3px 3px 3px;' align='left'" + c + "></a><br></td>";
                         ccc += "<td class=AETWtext style='" + fontColorStyle + tcss + "'><a href='" + profileUri + "' target=_blank>" + userName + "</a> " + cc;
                         if (_TimeStamp && !_ReplyLink && !_ReTweetLink && !_FavoriteLink) ccc += "<br><div style='width:100%;text-align:right;'>" + CreateAt + "</div>";
                         else if (_TimeStamp || _ReplyLink || _ReTweetLink || _FavoriteLink) ccc += "<br><div>" + ll + (_TimeStamp ? "&nbsp;&nbsp;&nbsp;&nbsp;" + CreateAt : "") + "</div>";
                         ccc += "</td></tr>";
                      }
-                     if (cntErr > nbrRequested) break;
+                     if (cntReplayed > nbrRequested) break;
                   }
 
                   if (!mustInit) ccc += "</table></div>"; // end of previous
                }
-               if (firstItem && trace) dmp += "<br>New Tweet(s)";
+               if (isNew && trace) dmp += "<br>New Tweet(s)";
             }
             catch (Exception e)
             {
