@@ -85,7 +85,7 @@ namespace IxtaTo
       private string lit = "";
       private int UpdatePanelUpdateDuration = 60000;           // 60 seconds
       private string errTwitt = "";
-      private int CCCNbrItems = 10;
+      private int queryNbrItems = 10;
       private string targetBlank = " target=_blank ";
       private IWebPartField myProvider;
       public int RemainingRequests = -1;
@@ -666,10 +666,10 @@ namespace IxtaTo
          int ixSlash = -1;
          int ixAt = -1;
          string firstDivId = "";
-         string c = "";
-         string cs = "";
-         string cc = "";
-         string ccc = "";
+         string avatarSizeAttributes = "";
+         string bgColorStyle = "";
+         string tweetHtml = "";
+         string tweetsHtml = "";
          string fontColorStyle = "";
          TweetQueryMode = 0;
          string tcss = _TextStyle;
@@ -685,7 +685,7 @@ namespace IxtaTo
          string errLoc = "";
          string twitterContent = "";
          string avatarUrl = "";
-         string ll = "";
+         string actionLinks = "";
          string uri = "";
          int Tweets1_Count = 0;
          int Tweets2_Count = 0;
@@ -749,7 +749,7 @@ namespace IxtaTo
                   if (trace) dmp += "<br>TweetQueryMode 2: ScreenName=" + HttpUtility.HtmlEncode(screenName) + ", ListName=" + HttpUtility.HtmlEncode(listName);
                   List srchlist = (from list in ctx.List
                                    where list.Type == ListType.Statuses &&
-                                   list.Count == CCCNbrItems &&
+                                   list.Count == queryNbrItems &&
                                    list.IncludeEntities == true &&
                                    list.OwnerScreenName == screenName &&
                                    list.Slug == listName
@@ -765,7 +765,7 @@ namespace IxtaTo
                                                     where search.Type == SearchType.Search &&
                                                     search.Query == twitterWhat &&
                                                     search.IncludeEntities == true &&
-                                                    search.Count == CCCNbrItems &&
+                                                    search.Count == queryNbrItems &&
                                                     search.ResultType == ResultType.Recent
                                                     select search;
                   srch = srchMode.Single();
@@ -883,15 +883,15 @@ namespace IxtaTo
                {
                   if (_CacheDuration == -1)
                   {
-                     TimeSpan ngo = LimitResetTime - DateTime.Now;
+                     TimeSpan untilReset = LimitResetTime - DateTime.Now;
 
-                     if (RemainingRequests > 0 && ngo.Minutes > 0)
+                     if (RemainingRequests > 0 && untilReset.Minutes > 0)
                      {
-                        NewCacheTime = ngo.Minutes / RemainingRequests;
+                        NewCacheTime = untilReset.Minutes / RemainingRequests;
                      }
                      else
                      {
-                        NewCacheTime = ngo.Minutes;
+                        NewCacheTime = untilReset.Minutes;
                      }
 
                      if (NewCacheTime < 1) NewCacheTime = 1;
@@ -982,8 +982,8 @@ namespace IxtaTo
 
                // Add avatar widget code
 
-               c = " heigth=" + avatarWidth + " width=" + avatarWidth;
-               if (isHidden) c = "";
+               avatarSizeAttributes = " heigth=" + avatarWidth + " width=" + avatarWidth;
+               if (isHidden) avatarSizeAttributes = "";
 
                // Tweet counters
 
@@ -992,8 +992,8 @@ namespace IxtaTo
                if (!string.IsNullOrEmpty(fcol)) fcol = "#" + fcol + ";";
                if (!string.IsNullOrEmpty(HttpContext.Current.Request.QueryString["fontcolor"])) fcol = HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["fontcolor"]);
                if (!string.IsNullOrEmpty(fcol)) fontColorStyle = "color:" + fcol + ";";
-               if (isTile) cs = "background-color:" + HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["bgc"]) + ";";
-               else if (!string.IsNullOrEmpty(_TweetBG)) cs = "background-color: #" + _TweetBG + ";";
+               if (isTile) bgColorStyle = "background-color:" + HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["bgc"]) + ";";
+               else if (!string.IsNullOrEmpty(_TweetBG)) bgColorStyle = "background-color: #" + _TweetBG + ";";
                int cntTweets = 0;
                int cntNew = 0;
                string oldHiddenID = hiddenF1_ID.Value;
@@ -1009,9 +1009,9 @@ namespace IxtaTo
                      if (!string.IsNullOrEmpty(statusID))
                      {
                         greyColor = "#657786";
-                        if (_ReplyLink) ll = "<a href='https://twitter.com/intent/tweet?in_reply_to=" + statusID + "' target=_blank title='Reply'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-comment-o'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else ll = "";
-                        if (_ReTweetLink) ll += "<a href='https://twitter.com/intent/retweet?tweet_id=" + statusID + "' target=_blank title='Retweet'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-retweet'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else ll += "";
-                        if (_FavoriteLink) ll += "<a href='https://twitter.com/intent/favorite?tweet_id=" + statusID + "' target=_blank title='Like'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-heart-o'></i></a>"; else ll += "";
+                        if (_ReplyLink) actionLinks = "<a href='https://twitter.com/intent/tweet?in_reply_to=" + statusID + "' target=_blank title='Reply'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-comment-o'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else actionLinks = "";
+                        if (_ReTweetLink) actionLinks += "<a href='https://twitter.com/intent/retweet?tweet_id=" + statusID + "' target=_blank title='Retweet'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-retweet'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else actionLinks += "";
+                        if (_FavoriteLink) actionLinks += "<a href='https://twitter.com/intent/favorite?tweet_id=" + statusID + "' target=_blank title='Like'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-heart-o'></i></a>"; else actionLinks += "";
                      }
                      else
                      {
@@ -1021,14 +1021,14 @@ namespace IxtaTo
 
                   errLoc = "Get Tweet Content";
                   twitterContent = Tweets1[i].status.Text;
-                  cc = "";
+                  tweetHtml = "";
 
                   errLoc = "Check empty Content";
                   if (!string.IsNullOrEmpty(twitterContent))
                   {
                      errLoc = "Parse Tags";
-                     if (trace) dmp += "<br><br>Result Changed: " + isNew + ", content.Length=" + cc.Length;
-                     cc = ParseTweetEntities(Tweets1[i].status.Entities, twitterContent);
+                     if (trace) dmp += "<br><br>Result Changed: " + isNew + ", content.Length=" + tweetHtml.Length;
+                     tweetHtml = ParseTweetEntities(Tweets1[i].status.Entities, twitterContent);
                      errLoc = "Fix non SSL links";
                   }
 
@@ -1078,26 +1078,26 @@ namespace IxtaTo
                      isNew = upDT.CompareTo(lastDT) > 0;
                      if (prevIsNew && !isNew && _ShowNbrTweets)
                      {
-                        ccc += "</table><table class=AETWfooter width=100% style='" + cs + "'><tr><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td><td width=30% >";
-                        if (_ShowNbrTweets) ccc += "<div style='text-align:center;" + cs + fontColorStyle + "'><nobreak>&nbsp;" + cntTweets + " new tweet" + (cntTweets == 1 ? "" : "s") + "&nbsp;<nobreak></div>";
-                        ccc += "</td><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td></tr></table></div>";
+                        tweetsHtml += "</table><table class=AETWfooter width=100% style='" + bgColorStyle + "'><tr><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td><td width=30% >";
+                        if (_ShowNbrTweets) tweetsHtml += "<div style='text-align:center;" + bgColorStyle + fontColorStyle + "'><nobreak>&nbsp;" + cntTweets + " new tweet" + (cntTweets == 1 ? "" : "s") + "&nbsp;<nobreak></div>";
+                        tweetsHtml += "</td><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td></tr></table></div>";
                      }
                      else
                      {
-                        ccc += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>";
+                        tweetsHtml += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>";
                      }
 
                      if (prevIsNew)
                      {
                         if (isNew)
                         {
-                           ccc += "<div id='" + DivIdPrefix + this.ID + "_" + (cntTweets + 1) + "'><table border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
+                           tweetsHtml += "<div id='" + DivIdPrefix + this.ID + "_" + (cntTweets + 1) + "'><table border=0 cellspacing=5 style='heigth:100%;width:100%;" + bgColorStyle + "'>";
                         }
                      }
                      
                      if (!isNew)
                      {
-                        ccc += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
+                        tweetsHtml += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + bgColorStyle + "'>";
                      }
                   }
 
@@ -1124,35 +1124,35 @@ namespace IxtaTo
                   // Build output HTML
                   
                   errLoc = "Build HTML Output";
-                  ccc += "<tr style='" + cs + "'>";
+                  tweetsHtml += "<tr style='" + bgColorStyle + "'>";
                   if (_Avatars || isHidden)
                   {
                      string avaSize = avatarWidth.ToString();
                      if (floatAvatar) avaSize = "100%";
-                     ccc += "<td valign=top width=" + avaSize + " style='" + fontColorStyle + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 5px 5px 5px 5px;border-radius:50%;" + avatarStyle + "' align='left'" + c + " ></a>";
-                     if (!floatAvatar) ccc += "<br></td>";
+                     tweetsHtml += "<td valign=top width=" + avaSize + " style='" + fontColorStyle + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 5px 5px 5px 5px;border-radius:50%;" + avatarStyle + "' align='left'" + avatarSizeAttributes + " ></a>";
+                     if (!floatAvatar) tweetsHtml += "<br></td>";
                   }
-                  if (!floatAvatar) ccc += "<td class=AETWtext style='" + fontColorStyle + tcss + "'>";
-                  ccc += "<a class=AETWauthor style='font-weight:bold;color:#303030' href='https://twitter.com/" + userLink + userName + "' target=_blank>" + userName + "</a><br/>" + cc;
-                  if (_TimeStamp && !_ReplyLink && !_ReTweetLink && !_FavoriteLink) ccc += "<br><div style='width:100%;text-align:right;'>" + CreateAt + "</div>";
-                  else if (_TimeStamp || _ReplyLink || _ReTweetLink || _FavoriteLink) ccc += "<br><div style='margin-top:5px;margin-bottom:5px'>" + ll + (_TimeStamp ? "&nbsp;&nbsp;&nbsp;&nbsp;" + CreateAt : "") + "</div>";
-                  ccc += "</td></tr>";
+                  if (!floatAvatar) tweetsHtml += "<td class=AETWtext style='" + fontColorStyle + tcss + "'>";
+                  tweetsHtml += "<a class=AETWauthor style='font-weight:bold;color:#303030' href='https://twitter.com/" + userLink + userName + "' target=_blank>" + userName + "</a><br/>" + tweetHtml;
+                  if (_TimeStamp && !_ReplyLink && !_ReTweetLink && !_FavoriteLink) tweetsHtml += "<br><div style='width:100%;text-align:right;'>" + CreateAt + "</div>";
+                  else if (_TimeStamp || _ReplyLink || _ReTweetLink || _FavoriteLink) tweetsHtml += "<br><div style='margin-top:5px;margin-bottom:5px'>" + actionLinks + (_TimeStamp ? "&nbsp;&nbsp;&nbsp;&nbsp;" + CreateAt : "") + "</div>";
+                  tweetsHtml += "</td></tr>";
                }
 
-               if (mustInit) ccc += "<tr><td>No Tweets found for Twitter Search String:</td></tr><tr><td>" + HttpUtility.HtmlEncode(twitterWhat) + "</td></tr>";
+               if (mustInit) tweetsHtml += "<tr><td>No Tweets found for Twitter Search String:</td></tr><tr><td>" + HttpUtility.HtmlEncode(twitterWhat) + "</td></tr>";
 
                if (cntNew == nbrRequested && _ShowNbrTweets)
                {
-                  ccc += "</table><table class=AETWfooter width=100% style='" + cs + "'><tr><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td><td width=30% >";
-                  if (_ShowNbrTweets) ccc += "<div style='text-align:center;" + cs + fontColorStyle + "'><nobreak>&nbsp;" + cntTweets + " new tweet" + (cntTweets == 1 ? "" : "s") + "&nbsp;<nobreak></div>";
-                  ccc += "</td><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td></tr>";
+                  tweetsHtml += "</table><table class=AETWfooter width=100% style='" + bgColorStyle + "'><tr><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td><td width=30% >";
+                  if (_ShowNbrTweets) tweetsHtml += "<div style='text-align:center;" + bgColorStyle + fontColorStyle + "'><nobreak>&nbsp;" + cntTweets + " new tweet" + (cntTweets == 1 ? "" : "s") + "&nbsp;<nobreak></div>";
+                  tweetsHtml += "</td><td width=35% ><div class=AETWseparator style='border-bottom: 1px dotted #80c080'></div></td></tr>";
                }
                else if (cntNew > 0)
                {
-                  ccc += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr>";
+                  tweetsHtml += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr>";
                }
 
-               ccc += "</table></div>";
+               tweetsHtml += "</table></div>";
 
                // Moved here since it should not override last rate info update from cache.
                // Built last Linq from Hidden Fileds "into Web Part Editor box" 
@@ -1171,7 +1171,7 @@ namespace IxtaTo
                   Tweets2 = (AETweet[])Serializer2.Deserialize(Reader2);
                   
                   if (trace) dmp += "<br>From hidden fields: TweetCounts2=" + Tweets2_Count + ", Tweets2[" + (Tweets2_Count-1) + "].status.User.Name=" + HttpUtility.HtmlEncode(Tweets2[Tweets2_Count-1].status.User.Name);
-                  if (trace) ccc += "From Last hidden field:<br>";
+                  if (trace) tweetsHtml += "From Last hidden field:<br>";
 
                   // Display part returned with last full update
 
@@ -1186,9 +1186,9 @@ namespace IxtaTo
                         if (!string.IsNullOrEmpty(statusID))
                         {
                            greyColor = "#657786";
-                           if (_ReplyLink) ll = "<a href='https://twitter.com/intent/tweet?in_reply_to=" + statusID + "' target=_blank title='Reply'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-comment-o'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else ll = "";
-                           if (_ReTweetLink) ll += "<a href='https://twitter.com/intent/retweet?tweet_id=" + statusID + "' target=_blank title='Retweet'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-retweet'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else ll += "";
-                           if (_FavoriteLink) ll += "<a href='https://twitter.com/intent/favorite?tweet_id=" + statusID + "' target=_blank title='Like'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-heart-o'></i></a>"; else ll += "";
+                           if (_ReplyLink) actionLinks = "<a href='https://twitter.com/intent/tweet?in_reply_to=" + statusID + "' target=_blank title='Reply'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-comment-o'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else actionLinks = "";
+                           if (_ReTweetLink) actionLinks += "<a href='https://twitter.com/intent/retweet?tweet_id=" + statusID + "' target=_blank title='Retweet'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-retweet'></i></a>&nbsp;&nbsp;&nbsp;&nbsp;"; else actionLinks += "";
+                           if (_FavoriteLink) actionLinks += "<a href='https://twitter.com/intent/favorite?tweet_id=" + statusID + "' target=_blank title='Like'><i style='color:" + greyColor + ";font-size:10pt' class='fa fa-heart-o'></i></a>"; else actionLinks += "";
                         }
                         else
                         {
@@ -1198,13 +1198,13 @@ namespace IxtaTo
 
                      errLoc = "Get Tweet Content from hidden field";
                      twitterContent = Tweets2[i].status.Text;
-                     cc = "";
+                     tweetHtml = "";
                      errLoc = "Check empty Content";
 
                      if (!string.IsNullOrEmpty(twitterContent))
                      {
                         errLoc = "Parse Tags from hidden field";
-                        cc = ParseTweetEntities(Tweets2[i].status.Entities, twitterContent);
+                        tweetHtml = ParseTweetEntities(Tweets2[i].status.Entities, twitterContent);
                         errLoc = "Fix non SSL links from hidden field";
                      }
 
@@ -1232,8 +1232,8 @@ namespace IxtaTo
                      if (trace) dmp += "<br>updDateTimeHidField Time: " + hldDT + ", updDateTime=" + upDT + "<br>";
                      if (hldDT.CompareTo(upDT) < 0)
                      {
-                        if (!mustInit) ccc += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>"; else mustInit = false;
-                        ccc += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + cs + "'>";
+                        if (!mustInit) tweetsHtml += "<tr><td colspan=2><div class=AETWseparator style='width:100%;border-bottom: 1px dotted #80c080'></div></td></tr></table></div>"; else mustInit = false;
+                        tweetsHtml += "<div class=AETWtweet><table class=AETWcell border=0 cellspacing=5 style='heigth:100%;width:100%;" + bgColorStyle + "'>";
                         cntReplayed++;
 
                         // Get tweet time
@@ -1251,17 +1251,17 @@ namespace IxtaTo
 
                         // Build output HTML
 
-                        ccc += "<tr style='" + cs + "'>";
-                        if (_Avatars) ccc += "<td valign=top width=50 style='" + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 3px 3px 3px 3px;' align='left'" + c + "></a><br></td>";
-                        ccc += "<td class=AETWtext style='" + fontColorStyle + tcss + "'><a href='" + profileUri + "' target=_blank>" + userName + "</a> " + cc;
-                        if (_TimeStamp && !_ReplyLink && !_ReTweetLink && !_FavoriteLink) ccc += "<br><div style='width:100%;text-align:right;'>" + CreateAt + "</div>";
-                        else if (_TimeStamp || _ReplyLink || _ReTweetLink || _FavoriteLink) ccc += "<br><div>" + ll + (_TimeStamp ? "&nbsp;&nbsp;&nbsp;&nbsp;" + CreateAt : "") + "</div>";
-                        ccc += "</td></tr>";
+                        tweetsHtml += "<tr style='" + bgColorStyle + "'>";
+                        if (_Avatars) tweetsHtml += "<td valign=top width=50 style='" + tcss + "'><a href='" + uri + "' target=_blank><img src='" + avatarUrl + "' style='border:0px;padding: 3px 3px 3px 3px;' align='left'" + avatarSizeAttributes + "></a><br></td>";
+                        tweetsHtml += "<td class=AETWtext style='" + fontColorStyle + tcss + "'><a href='" + profileUri + "' target=_blank>" + userName + "</a> " + tweetHtml;
+                        if (_TimeStamp && !_ReplyLink && !_ReTweetLink && !_FavoriteLink) tweetsHtml += "<br><div style='width:100%;text-align:right;'>" + CreateAt + "</div>";
+                        else if (_TimeStamp || _ReplyLink || _ReTweetLink || _FavoriteLink) tweetsHtml += "<br><div>" + actionLinks + (_TimeStamp ? "&nbsp;&nbsp;&nbsp;&nbsp;" + CreateAt : "") + "</div>";
+                        tweetsHtml += "</td></tr>";
                      }
                      if (cntReplayed > nbrRequested) break;
                   }
 
-                  if (!mustInit) ccc += "</table></div>"; // end of previous
+                  if (!mustInit) tweetsHtml += "</table></div>"; // end of previous
                }
                if (isNew && trace) dmp += "<br>New Tweet(s)";
             }
@@ -1353,7 +1353,7 @@ namespace IxtaTo
          
          // Merge all
 
-         return errTwitt + headerText + "<div class=AETWContainer style='" + toolbarStyle + "width:" + tw + ";overflow:" + (_ScrollBar ? "auto" : "hidden") + "'>" + "<div class=AETWtweet " + firstDivId + "><table class=AETWcell border=0 cellspacing=5 style='width:100%;" + cs + "'>" + ccc.Replace("<a href=", "<a class=\"AETWAnchor\" href=").Replace("<a class=\" \" href=", "<a class=\"AETWAnchor\" href=") + "</div>" + _Footer + (trace ? "<br>Updated UpdatePanel " + DateTime.Now.ToString() + "<br>" + dmp : "") + "<script type='text/javascript'>var prm = Sys.WebForms.PageRequestManager.getInstance();prm.add_endRequest(function() { AETwittAnimate(); });</script>";
+         return errTwitt + headerText + "<div class=AETWContainer style='" + toolbarStyle + "width:" + tw + ";overflow:" + (_ScrollBar ? "auto" : "hidden") + "'>" + "<div class=AETWtweet " + firstDivId + "><table class=AETWcell border=0 cellspacing=5 style='width:100%;" + bgColorStyle + "'>" + tweetsHtml.Replace("<a href=", "<a class=\"AETWAnchor\" href=").Replace("<a class=\" \" href=", "<a class=\"AETWAnchor\" href=") + "</div>" + _Footer + (trace ? "<br>Updated UpdatePanel " + DateTime.Now.ToString() + "<br>" + dmp : "") + "<script type='text/javascript'>var prm = Sys.WebForms.PageRequestManager.getInstance();prm.add_endRequest(function() { AETwittAnimate(); });</script>";
       }
 
       //
@@ -1504,10 +1504,10 @@ namespace IxtaTo
 
             // Pass selected values to worker thread
 
-            if (nbrItems != 9999) CCCNbrItems = nbrItems;
-            if (CCCNbrItems > MaxTweets)
+            if (nbrItems != 9999) queryNbrItems = nbrItems;
+            if (queryNbrItems > MaxTweets)
             {
-               CCCNbrItems = MaxTweets;
+               queryNbrItems = MaxTweets;
                nbrItems = MaxTweets;
             }
             base.CreateChildControls();
@@ -1584,7 +1584,7 @@ namespace IxtaTo
 
                AnimationJS3 = "function AETwittAnimate() {\n" +
                "   TwittHide(1);\n" +
-               "   TwittAnimateStep(" + CCCNbrItems + ");\n" +
+               "   TwittAnimateStep(" + queryNbrItems + ");\n" +
                // Slide up
                "   function TwittAnimateStep(AETwittDivId) {\n" +
                "       var DivID = '#" + DivIdPrefix + this.ID + "_' + AETwittDivId;\n" +
@@ -1601,7 +1601,7 @@ namespace IxtaTo
                "       var DivID = '#" + DivIdPrefix + this.ID + "_' + AETwittDivId;\n" +
                "       if (" + JQToken + "(DivID).length>0) {\n" +
                "           " + JQToken + "(DivID).hide();\n" +
-               "           if (AETwittDivId<=" + CCCNbrItems + ") TwittHide(AETwittDivId + 1);\n" +
+               "           if (AETwittDivId<=" + queryNbrItems + ") TwittHide(AETwittDivId + 1);\n" +
                "       }\n" +
                "   }\n" +
                "}\n";
